@@ -327,8 +327,7 @@ namespace FSX2BMAP
 
                 if (ShowPlan == 1)
                 {
-                    // Only the network branch calls ReadFLTPlan. ReadPLN_MMF and ReadFLTPlan are
-                    // called on every tick while the plan is shown.
+                    // Both branches call ReadFLTPlan on every tick while the plan is shown.
                     ReadFLTPlan();
                 }
             }
@@ -519,24 +518,62 @@ namespace FSX2BMAP
                 sr.Close();
                 if (iPlanNum != 0)
                 {
-                    // Removing the line before adding it back prevents adding the same MapPolyline
-                    // to myMap.Children twice, which WPF would reject.
-                    myMap.Children.Remove(Planline);
-                    Planline.Locations = new LocationCollection();
-                    Planline.Stroke = new SolidColorBrush(Colors.Red);
-                    Planline.StrokeThickness = 4;
-                    Planline.Opacity = 1.0F;
-                    Location aloc = new Location();
-                    for (int i = 0; i < iPlanNum; i++)
-                    {
-                        aloc.Latitude = lat[i];
-                        aloc.Longitude = lon[i];
-                        // A new Location is added for each point because aloc is reused through
-                        // the loop. Adding aloc itself would make every entry the same object.
-                        Planline.Locations.Add(new Location(aloc.Latitude, aloc.Longitude));
-                    }
-                    myMap.Children.Add(Planline);
+                    DrawPlanline(lat, lon, iPlanNum);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Draws the first iPlanNum waypoints as the red route Planline.
+        /// </summary>
+        private void DrawPlanline(IList<double> lat, IList<double> lon, int iPlanNum)
+        {
+            // Removing the line before adding it back prevents adding the same MapPolyline
+            // to myMap.Children twice, which WPF would reject.
+            myMap.Children.Remove(Planline);
+            Planline.Locations = new LocationCollection();
+            Planline.Stroke = new SolidColorBrush(Colors.Red);
+            Planline.StrokeThickness = 4;
+            Planline.Opacity = 1.0F;
+            Location aloc = new Location();
+            for (int i = 0; i < iPlanNum; i++)
+            {
+                aloc.Latitude = lat[i];
+                aloc.Longitude = lon[i];
+                // A new Location is added for each point because aloc is reused through
+                // the loop. Adding aloc itself would make every entry the same object.
+                Planline.Locations.Add(new Location(aloc.Latitude, aloc.Longitude));
+            }
+            myMap.Children.Add(Planline);
+        }
+
+        /// <summary>
+        /// Layout: an int count at offset 0, then records from offset 8. Each record is 2 doubles
+        /// (latitude, longitude), 16 bytes in all. The loop stops at the count or at the first
+        /// record that does not fit whole.
+        /// </summary>
+        private void ReadFLTPlan()
+        {
+            if (bPLNdata == null || bPLNdata.Length < sizeof(int))
+            {
+                return;
+            }
+
+            int num = BitConverter.ToInt32(bPLNdata, 0);
+            List<double> lat = new List<double>();
+            List<double> lon = new List<double>();
+            int index = 8;
+
+            for (int i = 0; i < num && index + 2 * 8 <= bPLNdata.Length; i++)
+            {
+                lat.Add(BitConverter.ToDouble(bPLNdata, index)); index = index + 8;
+                lon.Add(BitConverter.ToDouble(bPLNdata, index)); index = index + 8;
+            }
+
+            //Flight PlanのMAP表示
+            if (lat.Count != 0)
+            {
+                DrawPlanline(lat, lon, lat.Count);
             }
         }
 
@@ -657,7 +694,7 @@ namespace FSX2BMAP
                 index = index + 32;
 
                 //AI_PlaneのMAP表示
-                SetAIPlane(AI_alt, AI_Lat, AI_Lon, AI_Head, AI_LiveryVCP);
+                SetAIPlane(AI_alt, AI_Lat, AI_Lon, AI_Head, AI_Atcid);
 
             }
 
@@ -879,13 +916,12 @@ namespace FSX2BMAP
         private bool ClientStart(int iData)
         {
 
-            // A malformed address throws here, outside the try, so the exception reaches the timer
-            // tick.
-            IPAddress ipAdd = IPAddress.Parse(ipaddress.Trim());
-            IPEndPoint ie = new IPEndPoint(ipAdd, port);
-
             try
             {
+                // A malformed address throws here and is caught like any other failure.
+                IPAddress ipAdd = IPAddress.Parse(ipaddress.Trim());
+                IPEndPoint ie = new IPEndPoint(ipAdd, port);
+
                 AsyncParam ap;
                 //TcpClientを作成し、サーバーと接続する
                 ap.client = new TcpClient();
