@@ -100,7 +100,7 @@ namespace FSX2BMAP
             ShowPlan = 0;
 
             //exeファイルのあるディレクトリ
-            AppPath = System.IO.Path.GetDirectoryName(Environment.GetCommandLineArgs()[0]);
+            AppPath = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(Environment.GetCommandLineArgs()[0]));
 
             //ネットワーク設定
             iNetwork = Properties.Settings.Default.Network;
@@ -129,12 +129,13 @@ namespace FSX2BMAP
         /// <summary>
         /// Rebuilds the whole own-aircraft overlay from bdata on every tick. bdata holds six
         /// doubles in order: altitude, latitude, longitude, heading, bank and pitch. With fewer
-        /// than 48 bytes nothing is drawn, and the previous icons stay on the map.
+        /// than 48 bytes the layer is only cleared.
         /// </summary>
         private void Read_MMF()
         {
             if (bdata == null || bdata.Length < 6 * sizeof(double))
             {
+                PlaneLayer.Children.Clear();
                 return;
             }
 
@@ -902,31 +903,32 @@ namespace FSX2BMAP
             if (setting.DialogResult == true)
             {
                 ipaddress = setting.textBox1.Text;
-                // int.Parse throws on non-numeric input, and the exception is not caught here.
-                port = int.Parse(setting.textBox2.Text);
+                // A port that is not a number leaves the previous port in place.
+                port = int.TryParse(setting.textBox2.Text, out int newPort) ? newPort : port;
             }
 
         }
 
         /// <summary>
         /// Opens a new TCP connection for every request. It sends the command as UTF-16 text
-        /// "CMD:n" and reads asynchronously until the server closes the connection. Any failure
-        /// clears iConnect, which stops the network cycle.
+        /// "CMD:n" and reads asynchronously until the server closes the connection. A failure here
+        /// clears iConnect, which stops the network cycle; a failed read is sent again.
         /// </summary>
         private bool ClientStart(int iData)
         {
 
+            AsyncParam ap = new AsyncParam();
             try
             {
                 // A malformed address throws here and is caught like any other failure.
                 IPAddress ipAdd = IPAddress.Parse(ipaddress.Trim());
                 IPEndPoint ie = new IPEndPoint(ipAdd, port);
 
-                AsyncParam ap;
                 //TcpClientを作成し、サーバーと接続する
                 ap.client = new TcpClient();
                 ap.readbuf = new byte[1024];
                 ap.data = new List<byte>();
+                ap.iData = iData;
 
                 //送受信のタイムアウト時間を指定
                 ap.client.SendTimeout = 2;
@@ -977,10 +979,16 @@ namespace FSX2BMAP
             }
             catch (Exception)
             {
+                //接続を閉じる
+                if (ap.client != null)
+                {
+                    ap.client.Close();
+                }
                 button2.Content = "Connect";
                 button2.Background = System.Windows.Media.Brushes.Green;
                 button2.Foreground = System.Windows.Media.Brushes.White;
                 iConnect = 0;
+                iWait = 0;
                 return false;
 
             }
@@ -994,35 +1002,43 @@ namespace FSX2BMAP
         void Receive(IAsyncResult ar)
         {
             AsyncParam rap = (AsyncParam)ar.AsyncState;
-            NetworkStream rns = rap.client.GetStream();
-            //受信したデータのサイズを取得
-            int bytes = rns.EndRead(ar);
-            if (0 < bytes)
+            try
             {
-                //受信した分のデータをコピー
-                byte[] copybuf = new byte[bytes];
-                Array.Copy(rap.readbuf, copybuf, bytes);
+                NetworkStream rns = rap.client.GetStream();
+                //受信したデータのサイズを取得
+                int bytes = rns.EndRead(ar);
+                if (0 < bytes)
+                {
+                    //受信した分のデータをコピー
+                    byte[] copybuf = new byte[bytes];
+                    Array.Copy(rap.readbuf, copybuf, bytes);
 
-                //受信したデータを追記
-                rap.data.AddRange(copybuf);
+                    //受信したデータを追記
+                    rap.data.AddRange(copybuf);
 
-                //再度、受信を開始する
-                rns.BeginRead(rap.readbuf, 0, rap.readbuf.Length, Receive, rap);
+                    //再度、受信を開始する
+                    rns.BeginRead(rap.readbuf, 0, rap.readbuf.Length, Receive, rap);
+                }
+                else
+                {
+                    // Parsed on the UI thread, so the timer never reads a buffer while it is filled.
+                    Dispatcher.Invoke(() => AnalizeData(rap.data, rap.iData));
+
+                    iWait = 2;
+                    //切断
+                    rns.Close();
+                    rap.client.Close();
+                }
             }
-            else
+            catch (Exception)
             {
-                // Runs off the UI thread and writes the byte buffers that the timer reads on the
-                // UI thread.
-                AnalizeData(rap.data);
-
-                iWait = 2;
-                //切断
-                rns.Close();
+                //受信に失敗したら切断し、次のTickで同じ要求を送り直す
                 rap.client.Close();
+                iWait = 0;
             }
         }
 
-        void AnalizeData(List<byte> message)
+        void AnalizeData(List<byte> message, int iData)
         {
             byte[] bbb = new byte[message.Count];
             int i;
@@ -1032,9 +1048,9 @@ namespace FSX2BMAP
                 bbb[i] = message[i];
             }
 
-            // The target buffer is chosen by the current iDataNum. This is correct only because
-            // iDataNum does not advance until iWait becomes 2 after this call.
-            int iDataStatus = iDataNum;
+            // The target buffer is chosen by the request that was sent, as iDataNum moves on
+            // while a switched-off stage is skipped.
+            int iDataStatus = iData;
 
             if (iDataStatus == 1)
             {
@@ -1183,6 +1199,7 @@ namespace FSX2BMAP
             public TcpClient client;
             public byte[] readbuf;
             public List<byte> data;
+            public int iData;
         }
     }
 }
