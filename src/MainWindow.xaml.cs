@@ -1038,7 +1038,7 @@ namespace FSX2BMAP
             }
         }
 
-        void AnalizeData(List<byte> message, int iData)
+        void AnalizeData(List<byte> message, int iDataStatus)
         {
             byte[] bbb = new byte[message.Count];
             int i;
@@ -1048,10 +1048,8 @@ namespace FSX2BMAP
                 bbb[i] = message[i];
             }
 
-            // The target buffer is chosen by the request that was sent, as iDataNum moves on
-            // while a switched-off stage is skipped.
-            int iDataStatus = iData;
-
+            // The target buffer is chosen by the request that was sent (iDataStatus), as
+            // iDataNum moves on while a switched-off stage is skipped.
             if (iDataStatus == 1)
             {
                 Array.Resize(ref bdata, bbb.Length);
