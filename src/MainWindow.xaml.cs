@@ -182,12 +182,12 @@ namespace FSX2BMAP
 
                 // A new Image starts with an identity MatrixTransform, so this cast holds only
                 // because the image is freshly created on each call.
-                Matrix aaaMatrix = ((MatrixTransform)im1.RenderTransform).Matrix;
+                Matrix rotMatrix = ((MatrixTransform)im1.RenderTransform).Matrix;
 
                 im1.RenderTransformOrigin = new Point(0.5, 0.5);
                 // Map heading is always 0 in this branch, so the icon turns by the heading alone.
-                aaaMatrix.Rotate(Head + myMap.Heading);
-                im1.RenderTransform = new MatrixTransform(aaaMatrix);
+                rotMatrix.Rotate(Head + myMap.Heading);
+                im1.RenderTransform = new MatrixTransform(rotMatrix);
             }
             
             if (FixCenter == 1)//自機位置中心にマップ表示
@@ -609,14 +609,14 @@ namespace FSX2BMAP
             im2.Opacity = 0.8;
             im2.Stretch = System.Windows.Media.Stretch.Uniform;
 
-            Matrix aaaMatrix = ((MatrixTransform)im2.RenderTransform).Matrix;
+            Matrix rotMatrix = ((MatrixTransform)im2.RenderTransform).Matrix;
 
             im2.RenderTransformOrigin = new Point(0.5, 0.5);
             // hdg arrives already as 360 minus the raw heading (see ReadAIPlane), so 360 - hdg
             // gives back the raw heading. The map heading is then added, so the icon turns with
             // the map in nose-up mode.
-            aaaMatrix.Rotate(360 - hdg + myMap.Heading);
-            im2.RenderTransform = new MatrixTransform(aaaMatrix);
+            rotMatrix.Rotate(360 - hdg + myMap.Heading);
+            im2.RenderTransform = new MatrixTransform(rotMatrix);
             
             OriCenter = PositionOrigin.Center;
             OriCenterTop.X = OriCenter.X;
@@ -735,11 +735,11 @@ namespace FSX2BMAP
             im3.Opacity = 1.0;
             im3.Stretch = System.Windows.Media.Stretch.Uniform;
 
-            Matrix aaaMatrix = ((MatrixTransform)im3.RenderTransform).Matrix;
+            Matrix rotMatrix = ((MatrixTransform)im3.RenderTransform).Matrix;
 
             im3.RenderTransformOrigin = new Point(0.5, 0.5);
-            aaaMatrix.Rotate(360 - hdg + myMap.Heading);
-            im3.RenderTransform = new MatrixTransform(aaaMatrix);
+            rotMatrix.Rotate(360 - hdg + myMap.Heading);
+            im3.RenderTransform = new MatrixTransform(rotMatrix);
 
             PositionOrigin OriCenter = new PositionOrigin();
 
