@@ -1040,38 +1040,38 @@ namespace FSX2BMAP
 
         void AnalizeData(List<byte> message, int iDataStatus)
         {
-            byte[] bbb = new byte[message.Count];
+            byte[] recvBytes = new byte[message.Count];
             int i;
 
             for (i = 0; i < message.Count; i++)
             {
-                bbb[i] = message[i];
+                recvBytes[i] = message[i];
             }
 
             // The target buffer is chosen by the request that was sent (iDataStatus), as
             // iDataNum moves on while a switched-off stage is skipped.
             if (iDataStatus == 1)
             {
-                Array.Resize(ref bdata, bbb.Length);
-                bbb.CopyTo(bdata, 0);
+                Array.Resize(ref bdata, recvBytes.Length);
+                recvBytes.CopyTo(bdata, 0);
             }
 
             if (iDataStatus == 2)
             {
-                Array.Resize(ref bAIdata, bbb.Length);
-                bbb.CopyTo(bAIdata, 0);
+                Array.Resize(ref bAIdata, recvBytes.Length);
+                recvBytes.CopyTo(bAIdata, 0);
             }
 
             if (iDataStatus == 3)
             {
-                Array.Resize(ref bAIBdata, bbb.Length);
-                bbb.CopyTo(bAIBdata, 0);
+                Array.Resize(ref bAIBdata, recvBytes.Length);
+                recvBytes.CopyTo(bAIBdata, 0);
             }
 
             if (iDataStatus == 4)
             {
-                Array.Resize(ref bPLNdata, bbb.Length);
-                bbb.CopyTo(bPLNdata, 0);
+                Array.Resize(ref bPLNdata, recvBytes.Length);
+                recvBytes.CopyTo(bPLNdata, 0);
             }
         }
 
