@@ -131,7 +131,7 @@ namespace FSX2BMAP
         /// doubles in order: altitude, latitude, longitude, heading, bank and pitch. With fewer
         /// than 48 bytes the layer is only cleared.
         /// </summary>
-        private void Read_MMF()
+        private void ReadMyPlane()
         {
             if (bdata == null || bdata.Length < 6 * sizeof(double))
             {
@@ -315,7 +315,7 @@ namespace FSX2BMAP
                 
                 // The drawing uses whatever buffers the last replies left behind, so AI icons can
                 // lag the own aircraft by up to one cycle.
-                Read_MMF();
+                ReadMyPlane();
 
                 if (ShowAI_Plane == 1)
                 {
@@ -338,7 +338,7 @@ namespace FSX2BMAP
                 // every tick, and a missing block leaves the previous buffer unchanged.
                 Readdata_MMF();
                 
-                Read_MMF();
+                ReadMyPlane();
 
                 if (ShowAI_Plane == 1)
                 {
@@ -627,7 +627,7 @@ namespace FSX2BMAP
             textBlk.FontSize = 14;
             textBlk.FontWeight = FontWeights.Bold;
             textBlk.Foreground = new SolidColorBrush(Colors.Blue);
-            // Depends on MyAlt set by Read_MMF on this tick, so Read_MMF must run first.
+            // Depends on MyAlt set by ReadMyPlane on this tick, so ReadMyPlane must run first.
             ialt = (int)((alt - MyAlt) / 100);
             if (ialt > 0)
                 myPath = "+" + ialt;
