@@ -133,9 +133,9 @@ namespace FSX2BMAP
         /// </summary>
         private void ReadMyPlane()
         {
+            PlaneLayer.Children.Clear();
             if (bdata == null || bdata.Length < 6 * sizeof(double))
             {
-                PlaneLayer.Children.Clear();
                 return;
             }
 
@@ -196,7 +196,6 @@ namespace FSX2BMAP
             }
 
             //自機アイコンを描画
-            PlaneLayer.Children.Clear();
             PositionOrigin OriCenter = new PositionOrigin();
             PositionOrigin OriCenterTop = new PositionOrigin();
 
